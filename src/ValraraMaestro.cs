@@ -6,6 +6,7 @@ using Valrara.Multiplayer.Player.Pleacer;
 using Valrara.Multiplayer.Plank;
 using Valrara.Multiplayer.Shark;
 using Valrara.Multiplayer.UI;
+using Fragment = Valrara.Multiplayer.UI.Fragment;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -457,7 +458,7 @@ namespace Valrara.Multiplayer
             DebugPlus.Log("OnDisconnectedFromServer (Inbuild call) (" + info.ToString() + ")");
             ClearNetworkState();
 
-            Helper.SetCursorVisibleAndLockState(true, CursorLockMode.None);
+            Helper.Helper.SetCursorVisibleAndLockState(true, CursorLockMode.None);
             if (SceneManager.GetActiveScene().name == "MainScene")
             {
                 m_isValraraWindowActive = false;
