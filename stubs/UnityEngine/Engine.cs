@@ -27,7 +27,7 @@ namespace UnityEngine
         {
             s_objects.Clear(); s_toDestroy.Clear(); s_coroutines.Clear(); s_overlaps.Clear();
             s_quitRequested = false; Running = true; FrameCount = 0;
-            Network.Shutdown(); Time.Reset(); Input.Reset(); GUI.Reset(); SceneManager.Reset(); Camera.s_current = null;
+            Network.Shutdown(); Application.Reset(); Time.Reset(); Input.Reset(); GUI.Reset(); SceneManager.Reset(); Camera.s_current = null;
         }
 
         /// <summary>Takes the object out of the scene, as an asset that Instantiate copies into it.</summary>

@@ -44,6 +44,7 @@ namespace UnityEngine
         public static event LogCallback logMessageReceived;
         public static bool runInBackground { get; set; }
         public static bool isPlaying { get { return Engine.Running; } }
+        internal static void Reset() { logMessageReceived = null; }
         internal static void RaiseLog(string message, string stack, LogType type) { logMessageReceived?.Invoke(message, stack, type); }
         public static void Quit() { Engine.s_quitRequested = true; }
         public static void OpenURL(string url) { Console.WriteLine("OpenURL: " + url); }
