@@ -19,6 +19,7 @@ public static class Host
     {
         "gui                      show what the screen drew last",
         "click TEXT               click the button or toggle with this text",
+        "clickn N TEXT            click the Nth button or toggle with this text",
         "field N TEXT             type TEXT into the Nth text or password field (from 0)",
         "slider N VALUE           move the Nth slider (from 0)",
         "key NAME                 press a key (Return, Escape, F10, E, Q, ...)",
@@ -79,6 +80,7 @@ public static class Host
             case "help": foreach (string h in s_help) Console.WriteLine(h); break;
             case "gui": foreach (string d in GUI.Drawn) Console.WriteLine("  " + d); break;
             case "click": GUI.Click(rest); break;
+            case "clickn": GUI.Click(tail, int.Parse(words[1])); break;
             case "field": GUI.SetField(int.Parse(words[1]), tail); break;
             case "slider": GUI.SetSlider(int.Parse(words[1]), Number(words[2])); break;
             case "key": KeyCode key = Key(words[1]); Input.PressKey(key); GUI.SendKey(key); break;

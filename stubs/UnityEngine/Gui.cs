@@ -44,6 +44,7 @@ namespace UnityEngine
 
         private static List<string> s_drawing = new List<string>();
         private static List<string> s_drawn = new List<string>();
+        private static int s_clickCount, s_nextClickCount;
         private static string s_click, s_nextClick, s_focused = string.Empty, s_nextName;
         private static Dictionary<int, string> s_fields = new Dictionary<int, string>(), s_nextFields = new Dictionary<int, string>();
         private static Dictionary<int, float> s_sliders = new Dictionary<int, float>(), s_nextSliders = new Dictionary<int, float>();
@@ -52,8 +53,8 @@ namespace UnityEngine
 
         /// <summary>Driver: what the last pass drew, in order.</summary>
         public static IReadOnlyList<string> Drawn { get { return s_drawn; } }
-        /// <summary>Driver: the first button or toggle of the next pass with this text is clicked.</summary>
-        public static void Click(string text) { s_nextClick = text; }
+        /// <summary>Driver: the first (or the Nth) button or toggle of the next pass with this text is clicked.</summary>
+        public static void Click(string text, int occurrence = 1) { s_nextClick = text; s_nextClickCount = occurrence; }
         /// <summary>Driver: the Nth text or password field (from 0) of the next pass returns this text.</summary>
         public static void SetField(int index, string text) { s_nextFields[index] = text; }
         /// <summary>Driver: the Nth slider (from 0) of the next pass returns this value.</summary>
@@ -73,7 +74,7 @@ namespace UnityEngine
         internal static void BeginPass()
         {
             s_drawing = new List<string>();
-            s_click = s_nextClick; s_nextClick = null;
+            s_click = s_nextClick; s_nextClick = null; s_clickCount = s_nextClickCount;
             (s_fields, s_nextFields) = (s_nextFields, s_fields); s_nextFields.Clear();
             (s_sliders, s_nextSliders) = (s_nextSliders, s_sliders); s_nextSliders.Clear();
             s_fieldIndex = s_sliderIndex = 0;
@@ -82,11 +83,16 @@ namespace UnityEngine
         }
         internal static void EndPass() { s_drawn = s_drawing; Event.current = new Event(); }
 
-        internal static void Record(string kind, string text) { s_drawing.Add("[" + kind + "] " + text); s_nextName = null; }
+        internal static void Record(string kind, string text)
+        {
+            Color c = color;
+            s_drawing.Add("[" + kind + "] " + text + (c.r == 1 && c.g == 1 && c.b == 1 ? string.Empty : " <" + c + ">"));
+            s_nextName = null;
+        }
         internal static bool Pressed(string kind, string text)
         {
             Record(kind, text);
-            if (s_click == null || s_click != text) return false;
+            if (s_click == null || s_click != text || --s_clickCount > 0) return false;
             s_click = null;
             return true;
         }

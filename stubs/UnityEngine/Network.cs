@@ -136,6 +136,7 @@ namespace UnityEngine
             {
                 TcpClient client;
                 try { client = listener.AcceptTcpClient(); } catch (Exception) { return; }
+                client.NoDelay = true;
                 Connection c = new Connection() { client = client, stream = client.GetStream() };
                 IPEndPoint remote = (IPEndPoint)client.Client.RemoteEndPoint;
                 c.player = new NetworkPlayer() { m_ip = remote.Address.MapToIPv4().ToString(), m_port = remote.Port };
@@ -149,7 +150,7 @@ namespace UnityEngine
         {
             if (string.IsNullOrEmpty(ip)) return NetworkConnectionError.EmptyConnectTarget;
             if (isServer || isClient || s_server != null) return NetworkConnectionError.AlreadyConnectedToAnotherServer;
-            Connection c = new Connection() { client = new TcpClient() };
+            Connection c = new Connection() { client = new TcpClient() { NoDelay = true } };
             s_server = c;
             Task.Run(() =>
             {
@@ -507,7 +508,8 @@ namespace UnityEngine
         private readonly Task<PingReply> m_reply;
         public Ping(string address)
         {
-            m_reply = new System.Net.NetworkInformation.Ping().SendPingAsync(address, 2000);
+            try { m_reply = new System.Net.NetworkInformation.Ping().SendPingAsync(address, 2000); }
+            catch (Exception e) { m_reply = Task.FromException<PingReply>(e); }
         }
         public bool isDone { get { return m_reply.IsCompletedSuccessfully && m_reply.Result.Status == IPStatus.Success; } }
         public int time { get { return isDone ? (int)m_reply.Result.RoundtripTime : -1; } }
