@@ -58,14 +58,15 @@ namespace Valrara.Tests
             Directory.CreateDirectory(folder);
             Directory.SetCurrentDirectory(folder);
             Engine.Reset();
+            MasterServer.folder = Path.Combine(folder, "master-server");
             before?.Invoke(folder);
-            Host.Start();
+            global::Host.Start();
             Until(() => Valrara.Multiplayer.ValraraMaestro.m_isInitialized);
             Frames(2);
             return folder;
         }
 
-        public static void Frames(int count) { for (int i = 0; i < count; i++) Engine.Frame(Host.FrameTime); }
+        public static void Frames(int count) { for (int i = 0; i < count; i++) Engine.Frame(global::Host.FrameTime); }
 
         /// <summary>Runs frames until the condition holds, for some seconds of real time at most.</summary>
         public static void Until(Func<bool> condition, double seconds = 10)
@@ -74,7 +75,7 @@ namespace Valrara.Tests
             while (!condition())
             {
                 Assert.True(DateTime.UtcNow < end, "timed out waiting");
-                Engine.Frame(Host.FrameTime);
+                Engine.Frame(global::Host.FrameTime);
                 System.Threading.Thread.Sleep(2);
             }
         }
@@ -82,7 +83,24 @@ namespace Valrara.Tests
         /// <summary>Types the command and runs a few frames, as a person at the example would.</summary>
         public static void Do(params string[] lines)
         {
-            foreach (string line in lines) { Host.Command(line); Frames(2); }
+            foreach (string line in lines) { global::Host.Command(line); Frames(2); }
+        }
+
+        /// <summary>Opens the mod's menu with this nickname and hosts a game on a free port.</summary>
+        public static int Host(string nickname, string extra = null)
+        {
+            int port = Peer.FreePort();
+            Do("click Valrara Multiplayer", "field 0 " + nickname, "click Host", "field 2 " + port);
+            if (extra != null) Do(extra);
+            Do("click Host");
+            Until(() => Shows("You are host using port " + port));
+            return port;
+        }
+
+        /// <summary>Opens the mod's menu with this nickname and connects straight to the port.</summary>
+        public static void Connect(string nickname, int port, string password = "")
+        {
+            Do("click Valrara Multiplayer", "field 0 " + nickname, "click Connect", "click Direct", "field 0 127.0.0.1:" + port, "field 1 " + password, "click Connect");
         }
 
         public static bool Shows(string text) { return GUI.Drawn.Any(d => d.Contains(text)); }
