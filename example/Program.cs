@@ -28,6 +28,24 @@ public static class Host
         "axis NAME VALUE          set an input axis (Horizontal, Vertical, Mouse X, Mouse Y)",
         "button NAME              press an input button (UseButton)",
         "wait SECONDS             let the game run",
+        "-- in the game (the host game's part; it reports to the mod where the game does) --",
+        "move X Y Z               put the player at this point on the raft",
+        "turn DEGREES             turn the player round",
+        "look PITCH               tilt the player's view",
+        "lookat NAME              look at the named object",
+        "walk|sprint|swim on|off  the player's movement state",
+        "throw X Y Z              throw the hook to this point",
+        "reel DISTANCE            reel the hook in by this much",
+        "place TYPE X Y Z         place a block (Foundation, Floor, Wall, Storage_Small, Net, ...)",
+        "destroy NAME             destroy a block",
+        "bite NAME DAMAGE         the shark bites a block",
+        "drop ITEM AMOUNT         drop an item (number or name) from the inventory",
+        "timeout NAME             a dropped item times out",
+        "collect NAME             collect a net's catch",
+        "die                      the player dies",
+        "esc on|off               open or close the escape menu",
+        "scene                    list the scene's objects",
+        "inventory                list the inventory",
         "quit                     leave the game",
     };
 
@@ -90,7 +108,7 @@ public static class Host
             case "button": Input.PressButton(rest); break;
             case "wait": Wait(Number(words[1])); break;
             case "quit": Application.Quit(); break;
-            default: Console.WriteLine("Unknown command '" + words[0] + "'; 'help' lists them."); break;
+            default: World.Command(words); break;
         }
     }
 

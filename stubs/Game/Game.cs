@@ -131,6 +131,15 @@ public class ItemCollector : MonoBehaviour
         foreach (PickupItem item in pickedUpItems.Where(p => p != null)) PoolManager.singleton.ReturnToPool(item.iItem.index, item.gameObject);
         pickedUpItems.Clear();
     }
+    /// <summary>Takes what floats into it on the item layer.</summary>
+    private void OnTriggerEnter(Collider other)
+    {
+        PickupItem item = other.GetComponent<PickupItem>();
+        if (item == null || other.gameObject.layer != 8 || pickedUpItems.Contains(item)) return;
+        other.enabled = false;
+        item.transform.SetParent(transform);
+        pickedUpItems.Add(item);
+    }
     public virtual void AddCollectedItemsToInventory()
     {
         foreach (PickupItem item in pickedUpItems.Where(p => p != null)) PlayerInventory.Singleton.AddItem(item.iItem, item.amount);
@@ -200,12 +209,13 @@ public class Throwable : MonoBehaviour
         if (InHand) return;
         Vector3 home = transform.position;
         throwableObject.position = Vector3.MoveTowards(throwableObject.position, home, distance);
+        InWater = throwableObject.position.y < 0;
         if (throwableObject.position != home) return;
         InHand = true;
         InWater = false;
         throwableObject.localPosition = Vector3.zero;
         ItemCollector collector = GetComponent<Hook>().hookObject;
-        collector?.AddCollectedItemsToInventory();
+        if (collector != null) collector.AddCollectedItemsToInventory();
     }
 }
 
@@ -213,7 +223,7 @@ public class ChargeMeter : MonoBehaviour { }
 
 public class Hook : MonoBehaviour
 {
-    public Throwable throwable { get { return GetComponent<Throwable>(); } }
+    public Throwable throwable;
     public ItemCollector hookObject;
 }
 
@@ -223,7 +233,7 @@ public class Pickup : MonoBehaviour
     protected GameObject prevItem;
     protected void PickupWithTag(Transform target)
     {
-        PickupItem item = target.GetComponent<PickupItem>();
+        PickupItem item = target == null ? null : target.GetComponent<PickupItem>();
         if (item != null) PickupItem(item);
     }
     public virtual void PickupItem(PickupItem pickup)
@@ -308,6 +318,7 @@ public class Block : MonoBehaviour
     public GameObject prefab;
     public OverlappingComponent overlappingComponent;
     public bool placed;
+    public int health = 100;
     public void RefreshOverlapps() { }
     public void OnFinishedPlacement() { placed = true; }
 }

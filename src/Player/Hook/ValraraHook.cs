@@ -231,6 +231,8 @@ namespace Valrara.Multiplayer.Player.Hook
                 ValraraMovment.ViewData _viewData = ValraraMovment.GetViewData(_player);
                 if (_viewData != null)
                 {
+                    // A player's capsule can come before this peer's Update has found its own hook.
+                    if (m_myHook == null && GameObject.Find("DEF-ItemHoldR") != null) m_myHook = GameObject.Find("DEF-ItemHoldR").GetComponentInChildren<global::Hook>(true);
                     if(m_myHook == null)
                     {
                         DebugPlus.LogError("m_myHook == null");
