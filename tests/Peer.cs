@@ -59,22 +59,37 @@ namespace Valrara.Tests
         }
 
         /// <summary>Keeps this side's frames going until the peer's screen shows the text.</summary>
-        public void Shows(string text, double seconds = 15)
+        /// <summary>What the command prints (its log lines among it), read up to the help text typed after it.</summary>
+        public List<string> Listing(string command)
         {
-            DateTime next = DateTime.MinValue;
-            int from = int.MaxValue;
-            Mod.Until(() =>
+            int from;
+            lock (m_lines) from = m_lines.Count;
+            m_process.StandardInput.WriteLine(command);
+            m_process.StandardInput.WriteLine("help");
+            m_process.StandardInput.Flush();
+            Mod.Until(() => { lock (m_lines) return m_lines.Skip(from).Any(l => l.StartsWith("gui ")); });
+            lock (m_lines)
             {
-                lock (m_lines) if (m_lines.Skip(from).Any(l => l.Contains(text))) return true;
-                if (DateTime.UtcNow > next)
-                {
-                    next = DateTime.UtcNow.AddSeconds(0.3);
-                    lock (m_lines) from = m_lines.Count;
-                    m_process.StandardInput.WriteLine("gui");
-                    m_process.StandardInput.Flush();
-                }
-                return false;
-            }, seconds);
+                List<string> block = m_lines.Skip(from).ToList();
+                return block.Take(block.FindIndex(l => l.StartsWith("gui "))).ToList();
+            }
+        }
+
+        /// <summary>Keeps this side's frames going until the peer's screen shows the text.</summary>
+        public void Shows(string text, double seconds = 15) { Lists(text, "gui", seconds); }
+
+        /// <summary>Keeps this side's frames going until what the command prints holds the text; returns that line.</summary>
+        public string Lists(string text, string command = "scene", double seconds = 15)
+        {
+            string found = null;
+            Mod.Until(() => (found = Listing(command).LastOrDefault(l => l.Contains(text))) != null, seconds);
+            return found;
+        }
+
+        /// <summary>Keeps this side's frames going until what the command prints no longer holds the text.</summary>
+        public void Lost(string text, string command = "scene")
+        {
+            Mod.Until(() => !Listing(command).Any(l => l.Contains(text)));
         }
 
         /// <summary>Opens the mod's menu with this nickname and hosts a game on a free port.</summary>

@@ -195,11 +195,12 @@ public class Throwable : MonoBehaviour
     public Transform throwableObject;
     public void SubscribeToThrowEvent(Action onThrow) { m_onThrow += onThrow; }
 
-    /// <summary>The player throws: the hook object flies to the point, in the water below the surface.</summary>
+    /// <summary>The player throws: the hook object flies to the point, in the water below the surface. It catches only while out of the hand.</summary>
     public void Throw(Vector3 point)
     {
         InHand = false;
         m_onThrow?.Invoke();
+        throwableObject.GetComponent<Collider>().enabled = true;
         throwableObject.position = point;
         InWater = point.y < 0;
     }
@@ -213,6 +214,7 @@ public class Throwable : MonoBehaviour
         if (throwableObject.position != home) return;
         InHand = true;
         InWater = false;
+        throwableObject.GetComponent<Collider>().enabled = false;
         throwableObject.localPosition = Vector3.zero;
         ItemCollector collector = GetComponent<Hook>().hookObject;
         if (collector != null) collector.AddCollectedItemsToInventory();

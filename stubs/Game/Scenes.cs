@@ -60,7 +60,9 @@ public static class GameScenes
         ItemCollector collector = hookObject.AddComponent<ItemCollector>();
         hookPart.hookObject = collector;
         hookObject.AddComponent<MeshRenderer>();
-        hookObject.AddComponent<SphereCollider>().isTrigger = true;
+        SphereCollider catcher = hookObject.AddComponent<SphereCollider>();
+        catcher.isTrigger = true;
+        catcher.enabled = false;
         collector.pickupParticles = Make("Particles_Hook_Splash", hook.transform, Vector3.zero).AddComponent<ParticleSystem>();
 
         GameObject canvas = new GameObject("_CanvasGame");
@@ -81,9 +83,9 @@ public static class GameScenes
             prefab.AddComponent<BoxCollider>();
             if (type == BlockType.Net)
             {
-                GameObject catcher = Make("_netObjectCollider", prefab.transform, Vector3.zero);
-                catcher.AddComponent<SphereCollider>().isTrigger = true;
-                prefab.AddComponent<Net>().collector = catcher.AddComponent<ItemCollector>();
+                GameObject net = Make("_netObjectCollider", prefab.transform, Vector3.zero);
+                net.AddComponent<SphereCollider>().isTrigger = true;
+                prefab.AddComponent<Net>().collector = net.AddComponent<ItemCollector>();
             }
             placer.blockPrefabs.Add(block);
         }

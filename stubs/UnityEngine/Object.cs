@@ -133,6 +133,7 @@ namespace UnityEngine
             return c;
         }
 
+        public T[] GetComponents<T>() { return m_components.Where(c => !c.m_destroyed).OfType<T>().ToArray(); }
         public T GetComponent<T>() { return m_components.Where(c => !c.m_destroyed).OfType<T>().FirstOrDefault(); }
         public T GetComponentInChildren<T>() { return GetComponentInChildren<T>(false); }
         public T GetComponentInChildren<T>(bool includeInactive) { return GetComponentsInChildren<T>(includeInactive).FirstOrDefault(); }
