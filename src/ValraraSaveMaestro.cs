@@ -784,7 +784,7 @@ namespace Valrara.Multiplayer
         if (playerNotReady == null)
         {
           DebugPlus.Log("Sending to clients map done.");
-          ValraraMaestro.m_maestro.m_networkView.RPC("RpcStartGame", RPCMode.Others);
+          ValraraMaestro.m_maestro.m_networkView.RPC("RpcStartGame", RPCMode.All);
         }
         else
         {

@@ -49,11 +49,11 @@ namespace Valrara.Tests
             if (Mod.Isolate(this, nameof(StartGameBringsBothIntoTheSceneWithTheOthersAvatarInItsColour))) return;
             using Peer bob = Play("click Change color", "slider 0 0.1", "slider 1 0.2", "slider 2 0.3", "click Accept");
             Assert.Equal("MainScene", SceneManager.GetActiveScene().name);
-            Assert.Single(Object.FindObjectsOfType<Animator>().Where(a => a.name == "m_playerModel(Clone)"));
+            Assert.Single(Object.FindObjectsOfType<Animator>(), a => a.name == "m_playerModel(Clone)");
             Assert.Equal(0.2f, Avatar().GetComponent<Renderer>().material.color.g, 3);
             Assert.True(Mod.Shows("The game started!"));
             bob.Shows("The game started!");
-            Assert.Single(bob.Listing("scene").Where(l => l.Contains("m_playerModel(Clone)")));
+            Assert.Single(bob.Listing("scene"), l => l.Contains("m_playerModel(Clone)"));
         }
 
         [Fact]
