@@ -14,10 +14,7 @@ namespace Valrara.Tests
         private static Peer Play(params string[] bobBeforeStart)
         {
             Mod.Start();
-            int port = Mod.Host("Alice");
-            Peer bob = new Peer("bob");
-            bob.Connect("Bob", port);
-            Mod.Until(() => Mod.Shows("Bob  "));
+            Peer bob = Mod.HostWithBob();
             if (bobBeforeStart.Length > 0) { bob.Do(bobBeforeStart); Mod.Until(() => Mod.Shows("Bob   ") && Mod.Screen().Contains("<RGBA(0.100")); }
             Mod.Do("click Start game");
             Mod.Until(() => Avatar() != null);

@@ -97,6 +97,16 @@ namespace Valrara.Tests
             return port;
         }
 
+        /// <summary>This side hosts as Alice and Bob, a copy of the example, joins the lobby.</summary>
+        public static Peer HostWithBob()
+        {
+            int port = Host("Alice");
+            Peer bob = new Peer("bob");
+            bob.Connect("Bob", port);
+            Until(() => Shows("Bob connected to server."));
+            return bob;
+        }
+
         /// <summary>Opens the mod's menu with this nickname and connects straight to the port.</summary>
         public static void Connect(string nickname, int port, string password = "")
         {

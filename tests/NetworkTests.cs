@@ -171,10 +171,7 @@ namespace Valrara.Tests
         {
             if (Mod.Isolate(this, nameof(ChatReachesEveryoneGiveChecksItsArgumentsAndHides))) return;
             Mod.Start();
-            int port = Mod.Host("Alice");
-            using Peer bob = new Peer("bob");
-            bob.Connect("Bob", port);
-            Mod.Until(() => Mod.Shows("Bob connected to server."));
+            using Peer bob = Mod.HostWithBob();
             bob.Do("key Return", "field 0 hi there", "key Return");
             Mod.Until(() => Mod.Shows("[Bob]: hi there"));
 
@@ -196,16 +193,13 @@ namespace Valrara.Tests
         {
             if (Mod.Isolate(this, nameof(LeavingIsToldAndHostLeavingSendsClientsBack))) return;
             Mod.Start();
-            int port = Mod.Host("Alice");
-            using Peer bob = new Peer("bob");
-            bob.Connect("Bob", port);
-            Mod.Until(() => Mod.Shows("Bob connected to server."));
+            using Peer bob = Mod.HostWithBob();
             bob.Do("click Disconnect");
             Mod.Until(() => Mod.Shows("Bob disconnected form server."));
             Assert.False(Mod.Shows("Bob  "));
             bob.Shows("[button] Valrara Multiplayer");
 
-            bob.Connect("Bob", port);
+            bob.Connect("Bob", Valrara.Multiplayer.Data.ValraraConfiguration.m_used.m_hostText);
             Mod.Until(() => Mod.Shows("Bob  "));
             Mod.Do("click Disconnect");
             bob.Shows("[label] Nickname: ");

@@ -35,10 +35,7 @@ namespace Valrara.Tests
         {
             if (Mod.Isolate(this, nameof(HostSavesTheWorldWithEveryClientsInventory))) return;
             Mod.Start();
-            int port = Mod.Host("Alice");
-            using Peer bob = new Peer("bob");
-            bob.Connect("Bob", port);
-            Mod.Until(() => Mod.Shows("Bob  "));
+            using Peer bob = Mod.HostWithBob();
             Mod.Do("click Start game");
             Mod.Until(() => Object.FindObjectsOfType<Animator>().Any(a => a.name == "m_playerModel(Clone)"));
             bob.Lists("m_playerModel(Clone)");
