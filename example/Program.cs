@@ -130,12 +130,13 @@ public static class Host
         DateTime next = DateTime.UtcNow;
         while (Engine.Running)
         {
-            while (lines.TryTake(out string line))
+            // One command a frame, so what a command does is on the screen before the next one.
+            if (lines.TryTake(out string line))
             {
                 try { Command(line); }
                 catch (Exception e) { Console.WriteLine("Bad command: " + e.Message); }
             }
-            if (lines.IsCompleted) Application.Quit();
+            else if (lines.IsCompleted) Application.Quit();
             Engine.Frame(FrameTime);
             next += TimeSpan.FromSeconds(FrameTime);
             TimeSpan sleep = next - DateTime.UtcNow;
