@@ -50,13 +50,20 @@ namespace Valrara.Tests
         }
 
         /// <summary>Closes what the run left open: connections, the master server entry.</summary>
-        public static void Stop() { Engine.Reset(); }
+        public static void Stop()
+        {
+            Engine.Reset();
+            Directory.SetCurrentDirectory(Path.GetTempPath());
+            if (s_folder != null) Directory.Delete(s_folder, true);
+        }
+        private static string s_folder;
 
         public static string Start(Action<string> before = null)
         {
             string folder = Path.Combine(Path.GetTempPath(), "valrara-tests", Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             Directory.SetCurrentDirectory(folder);
+            s_folder = folder;
             Engine.Reset();
             MasterServer.folder = Path.Combine(folder, "master-server");
             before?.Invoke(folder);

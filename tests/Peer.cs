@@ -117,7 +117,7 @@ namespace Valrara.Tests
 
         public void Dispose()
         {
-            try { if (!m_process.HasExited) m_process.Kill(); } catch (Exception) { }
+            try { if (!m_process.HasExited) m_process.Kill(); m_process.WaitForExit(5000); Directory.Delete(Folder, true); } catch (Exception) { }
         }
     }
 }
