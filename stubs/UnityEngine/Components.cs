@@ -13,7 +13,6 @@ namespace UnityEngine
         {
             get { return s_current != null && s_current.gameObject.activeInHierarchy ? s_current : Object.FindObjectOfType<Camera>(); }
         }
-        public static Camera main { get { return current; } }
         public static void SetupCurrent(Camera cam) { s_current = cam; }
     }
 
@@ -90,8 +89,6 @@ namespace UnityEngine
         public Vector3 velocity;
         public RigidbodyConstraints constraints;
         public bool freezeRotation;
-        public bool isKinematic;
-        public bool useGravity = true;
     }
 
     public struct RaycastHit

@@ -22,7 +22,6 @@ namespace UnityEngine
         public GUIStyle box = new GUIStyle();
         public GUIStyle label = new GUIStyle();
         public GUIStyle textField = new GUIStyle();
-        public GUIStyle button = new GUIStyle();
     }
 
     public sealed class GUILayoutOption { }
@@ -118,7 +117,6 @@ namespace UnityEngine
         public static bool Button(Rect position, string text) { return Pressed("button", text); }
         public static bool Button(Rect position, string text, GUIStyle style) { return Pressed("button", text); }
         public static void Box(Rect position, string text) { if (!string.IsNullOrEmpty(text)) Record("box", text); }
-        public static void Label(Rect position, string text) { Record("label", text); }
     }
 
     public static class GUILayout
@@ -127,8 +125,6 @@ namespace UnityEngine
         public static void EndArea() { }
         public static void BeginHorizontal(params GUILayoutOption[] options) { }
         public static void EndHorizontal() { }
-        public static void BeginVertical(params GUILayoutOption[] options) { }
-        public static void EndVertical() { }
         public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options) { return scrollPosition; }
         public static void EndScrollView() { }
         public static void FlexibleSpace() { }

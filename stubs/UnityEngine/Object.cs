@@ -85,7 +85,6 @@ namespace UnityEngine
         internal bool m_dontDestroy;
         internal bool m_isAsset;
         public int layer;
-        public string tag = "Untagged";
 
         public GameObject() : this("New Game Object") { }
         public GameObject(string name)
@@ -93,10 +92,6 @@ namespace UnityEngine
             this.name = name;
             m_components.Add(new Transform() { m_gameObject = this });
             Engine.s_objects.Add(this);
-        }
-        public GameObject(string name, params Type[] components) : this(name)
-        {
-            foreach (Type t in components) AddComponent(t);
         }
 
         public Transform transform { get { return (Transform)m_components[0]; } }
@@ -133,7 +128,6 @@ namespace UnityEngine
             return c;
         }
 
-        public T[] GetComponents<T>() { return m_components.Where(c => !c.m_destroyed).OfType<T>().ToArray(); }
         public T GetComponent<T>() { return m_components.Where(c => !c.m_destroyed).OfType<T>().FirstOrDefault(); }
         public T GetComponentInChildren<T>() { return GetComponentInChildren<T>(false); }
         public T GetComponentInChildren<T>(bool includeInactive) { return GetComponentsInChildren<T>(includeInactive).FirstOrDefault(); }
@@ -166,7 +160,7 @@ namespace UnityEngine
 
         internal GameObject CloneTree(Transform parent, Dictionary<object, object> map)
         {
-            GameObject copy = new GameObject(name) { layer = layer, tag = tag, m_activeSelf = m_activeSelf };
+            GameObject copy = new GameObject(name) { layer = layer, m_activeSelf = m_activeSelf };
             map[this] = copy;
             copy.m_components.Clear();
             foreach (Component c in m_components)
@@ -190,7 +184,6 @@ namespace UnityEngine
         public GameObject gameObject { get { return m_gameObject; } }
         public Transform transform { get { return m_gameObject.transform; } }
         public override string name { get { return m_gameObject.name; } set { m_gameObject.name = value; } }
-        public string tag { get { return m_gameObject.tag; } }
 
         public T GetComponent<T>() { return m_gameObject.GetComponent<T>(); }
         public T GetComponentInChildren<T>() { return m_gameObject.GetComponentInChildren<T>(); }
@@ -247,7 +240,6 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         public Coroutine StartCoroutine(IEnumerator routine) { return Engine.StartCoroutine(this, routine); }
-        public void StopAllCoroutines() { Engine.s_coroutines.RemoveAll(r => r.m_owner == this); }
     }
 
     public class Coroutine : YieldInstruction
@@ -269,7 +261,7 @@ namespace UnityEngine
 
     public sealed class WaitForEndOfFrame : YieldInstruction { }
 
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal Transform m_parent;
         internal readonly List<Transform> m_children = new List<Transform>();
@@ -290,7 +282,6 @@ namespace UnityEngine
             set { m_localRotation = m_parent == null ? value : Quaternion.Inverse(m_parent.rotation) * value; }
         }
         public Vector3 eulerAngles { get { return rotation.eulerAngles; } set { rotation = Quaternion.Euler(value); } }
-        public Vector3 localEulerAngles { get { return localRotation.eulerAngles; } set { localRotation = Quaternion.Euler(value); } }
         public Vector3 forward { get { return rotation * Vector3.forward; } }
         public Vector3 right { get { return rotation * Vector3.right; } }
         public Vector3 up { get { return rotation * Vector3.up; } }
@@ -312,7 +303,6 @@ namespace UnityEngine
         public Transform FindChild(string childName) { return Find(childName); }
         public Transform Find(string childName) { return m_children.FirstOrDefault(c => !c.m_destroyed && c.name == childName); }
         public Vector3 TransformDirection(Vector3 direction) { return rotation * direction; }
-        public IEnumerator GetEnumerator() { return m_children.ToList().GetEnumerator(); }
 
         internal override Component CloneFor(GameObject owner)
         {

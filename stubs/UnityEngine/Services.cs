@@ -17,9 +17,8 @@ namespace UnityEngine
         public static float deltaTime { get; private set; }
         public static float smoothDeltaTime { get { return deltaTime; } }
         public static float timeScale { get; set; } = 1;
-        public static int frameCount { get; private set; }
-        internal static void Advance(float dt) { deltaTime = dt; time += dt; frameCount++; }
-        internal static void Reset() { time = 0; deltaTime = 0; timeScale = 1; frameCount = 0; }
+        internal static void Advance(float dt) { deltaTime = dt; time += dt; }
+        internal static void Reset() { time = 0; deltaTime = 0; timeScale = 1; }
     }
 
     public enum LogType { Error, Assert, Warning, Log, Exception }
@@ -50,7 +49,7 @@ namespace UnityEngine
         public static void OpenURL(string url) { Console.WriteLine("OpenURL: " + url); }
     }
 
-    public enum KeyCode { None, Return, Escape, Space, Tab, E, Q, F10, LeftShift, RightShift, LeftControl, RightControl, W, A, S, D, Mouse0 }
+    public enum KeyCode { None, Return, Escape, E, Q, F10, LeftShift, RightShift, LeftControl, RightControl }
 
     public static class Input
     {
