@@ -13,7 +13,7 @@ namespace Valrara.Multiplayer
 
         public static void Initialize()
         {
-            if (ValraraMaestro.m_maestro != null || GameObject.Find("ValraraMaestro") != null)
+            if (ValraraMaestro.m_maestro != null)
                 return;
             new GameObject("ValraraMaestro").AddComponent<ValraraMaestro>();
         }

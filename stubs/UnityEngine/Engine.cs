@@ -20,13 +20,12 @@ namespace UnityEngine
 
         /// <summary>False once Application.Quit has run its OnApplicationQuit messages.</summary>
         public static bool Running { get; private set; } = true;
-        public static int FrameCount { get; private set; }
 
         /// <summary>Forgets every object, coroutine and setting, as a fresh start of the host.</summary>
         public static void Reset()
         {
             s_objects.Clear(); s_toDestroy.Clear(); s_coroutines.Clear(); s_overlaps.Clear();
-            s_quitRequested = false; Running = true; FrameCount = 0;
+            s_quitRequested = false; Running = true;
             Network.Shutdown(); Application.Reset(); Time.Reset(); Input.Reset(); GUI.Reset(); SceneManager.Reset(); Camera.s_current = null;
         }
 
@@ -42,7 +41,6 @@ namespace UnityEngine
         public static void Frame(float deltaTime)
         {
             if (!Running) return;
-            FrameCount++;
             Time.Advance(deltaTime);
             Network.Poll();
             foreach (Behaviour b in Behaviours()) if (!b.m_started && b.isActiveAndEnabled) { b.m_started = true; SendTo(b, "Start"); }
@@ -52,9 +50,8 @@ namespace UnityEngine
             Triggers();
             Camera cam = Camera.current;
             if (cam != null && Physics.Raycast(cam.transform.position, cam.transform.forward, out RaycastHit hit, float.MaxValue))
-                foreach (MonoBehaviour b in hit.transform.gameObject.m_components.OfType<MonoBehaviour>().ToArray()) if (b.isActiveAndEnabled) SendTo(b, "OnMouseOver");
-            foreach (Animator a in Object.FindObjectsOfType<Animator>())
-                foreach (MonoBehaviour b in a.gameObject.m_components.OfType<MonoBehaviour>().ToArray()) if (b.isActiveAndEnabled) SendTo(b, "OnAnimatorIK", 0);
+                SendToObject(hit.transform.gameObject, "OnMouseOver");
+            foreach (Animator a in Object.FindObjectsOfType<Animator>()) SendToObject(a.gameObject, "OnAnimatorIK", 0);
             GUI.BeginPass();
             Broadcast("OnGUI");
             GUI.EndPass();
@@ -82,6 +79,12 @@ namespace UnityEngine
         public static void Broadcast(string message, params object[] args)
         {
             foreach (Behaviour b in Behaviours().ToArray()) if (b.isActiveAndEnabled) SendTo(b, message, args);
+        }
+
+        /// <summary>Sends a message to the active and enabled behaviours of one object.</summary>
+        private static void SendToObject(GameObject go, string message, params object[] args)
+        {
+            foreach (MonoBehaviour b in go.m_components.OfType<MonoBehaviour>().ToArray()) if (b.isActiveAndEnabled) SendTo(b, message, args);
         }
 
         internal static void SendTo(Component target, string message, params object[] args)
@@ -167,8 +170,8 @@ namespace UnityEngine
                     if (Vector3.Distance(a.transform.position, b.transform.position) > a.radius + b.radius) continue;
                     now.Add((a, b));
                     if (s_overlaps.Contains((a, b))) continue;
-                    foreach (MonoBehaviour m in a.gameObject.m_components.OfType<MonoBehaviour>().ToArray()) if (m.isActiveAndEnabled) SendTo(m, "OnTriggerEnter", b);
-                    foreach (MonoBehaviour m in b.gameObject.m_components.OfType<MonoBehaviour>().ToArray()) if (m.isActiveAndEnabled) SendTo(m, "OnTriggerEnter", a);
+                    SendToObject(a.gameObject, "OnTriggerEnter", b);
+                    SendToObject(b.gameObject, "OnTriggerEnter", a);
                 }
             s_overlaps.Clear();
             s_overlaps.UnionWith(now);

@@ -230,14 +230,19 @@ namespace UnityEngine
         {
             if (!isServer && !isClient) { Debug.LogError("Can't send RPC function since no connection was started."); return; }
             byte[] payload = Pack(Rpc, w => WriteRpc(w, player.m_id, mode, target, view, method, args));
-            bool local = mode == (int)RPCMode.All || (isServer && (mode == (int)RPCMode.Server || target == player.m_id)) || (mode < 0 && target == player.m_id);
+            bool local = mode == (int)RPCMode.All || (isServer && mode == (int)RPCMode.Server) || (mode < 0 && target == player.m_id);
             if (isServer)
             {
-                foreach (Connection c in s_clients.Where(c => c.accepted))
-                    if ((mode == (int)RPCMode.All || mode == (int)RPCMode.Others) || (mode < 0 && c.player.m_id == target)) c.Send(payload);
+                foreach (Connection c in s_clients.Where(c => c.accepted && Reaches(mode, target, c))) c.Send(payload);
             }
             else if (!(mode < 0 && target == player.m_id)) s_server.Send(payload);
             if (local) Invoke(view, method, args);
+        }
+
+        /// <summary>Whether an RPC of this mode (or for this one player) goes to the client.</summary>
+        private static bool Reaches(int mode, int target, Connection c)
+        {
+            return mode == (int)RPCMode.All || mode == (int)RPCMode.Others || (mode < 0 && c.player.m_id == target);
         }
 
         private static void Invoke(string view, string method, object[] args)
@@ -325,8 +330,7 @@ namespace UnityEngine
                     if (isServer && c.accepted)
                     {
                         byte[] payload = Pack(Rpc, w => WriteRpc(w, sender, mode, target, view, method, args));
-                        foreach (Connection other in s_clients.Where(x => x.accepted && x != c))
-                            if (mode == (int)RPCMode.All || mode == (int)RPCMode.Others || (mode < 0 && other.player.m_id == target)) other.Send(payload);
+                        foreach (Connection other in s_clients.Where(x => x.accepted && x != c && Reaches(mode, target, x))) other.Send(payload);
                         if (mode >= 0 || target == player.m_id) Invoke(view, method, args);
                     }
                     else if (isClient && c == s_server) Invoke(view, method, args);

@@ -232,7 +232,8 @@ namespace Valrara.Multiplayer.Player.Hook
                 if (_viewData != null)
                 {
                     // A player's capsule can come before this peer's Update has found its own hook.
-                    if (m_myHook == null && GameObject.Find("DEF-ItemHoldR") != null) m_myHook = GameObject.Find("DEF-ItemHoldR").GetComponentInChildren<global::Hook>(true);
+                    GameObject _hand = m_myHook == null ? GameObject.Find("DEF-ItemHoldR") : null;
+                    if (_hand != null) m_myHook = _hand.GetComponentInChildren<global::Hook>(true);
                     if(m_myHook == null)
                     {
                         DebugPlus.LogError("m_myHook == null");
