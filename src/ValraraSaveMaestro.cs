@@ -321,7 +321,7 @@ namespace Valrara.Multiplayer
     public static ValraraGameSave m_loadedSaveData { get; private set; }
     /// <summary>
     /// The file name is taken as given, with no ".demps" added, unlike MapExist and SaveValraraGame.
-    /// Returns null if the file is missing; a failed deserialize is logged and rethrown.
+    /// Returns null if the file is missing or fails to deserialize; either is logged.
     /// </summary>
     public ValraraGameSave LoadValraraGameSaveData(string m_fileName)
     {
@@ -342,7 +342,6 @@ namespace Valrara.Multiplayer
         catch (SerializationException ex)
         {
           DebugPlus.LogError("Failed to serialize valrara save. Reason: " + ex.Message);
-          throw;
         }
         finally
         {

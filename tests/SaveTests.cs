@@ -131,7 +131,10 @@ namespace Valrara.Tests
 
             Directory.CreateDirectory("valrara/save");
             File.WriteAllBytes("valrara/save/odd.demps", Saves.ObjectToByteArray(new System.Collections.Hashtable() { { "k", 1 } }));
-            Assert.Throws<SerializationException>(() => Saves.LoadValraraGameSaveData("odd.demps"));
+            Mod.Host("Alice");
+            Mod.Do("click Select save", "click Select", "click Start game");
+            Assert.True(Mod.Shows("Internal save error."));
+            Assert.True(Mod.Shows("[button] Start game"));
         }
     }
 }
