@@ -4,6 +4,7 @@ using System.Text.RegularExpressions;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Valrara.Multiplayer;
+using Valrara.Multiplayer.Player.Movment;
 using Xunit;
 
 namespace Valrara.Tests
@@ -32,7 +33,10 @@ namespace Valrara.Tests
             Mod.Frames(5);
         }
 
-        private static GameObject Avatar() { return Object.FindObjectsOfType<Animator>().Select(a => a.gameObject).FirstOrDefault(g => g.name == "m_playerModel(Clone)"); }
+        private static GameObject Avatar(string nick = "Bob")
+        {
+            return Object.FindObjectsOfType<ValraraCharAnimationController>().FirstOrDefault(c => ValraraMaestro.GetPlayer(c.m_myViewData.m_networkPlayer).m_nickName == nick)?.gameObject;
+        }
         private static Transform[] Planks() { return Object.FindObjectsOfType<PickupItem>().Where(p => p.name.StartsWith("_ofp")).Select(p => p.transform).ToArray(); }
         private static Vector3 Position(string line)
         {
@@ -57,11 +61,24 @@ namespace Valrara.Tests
         public void MovementReachesTheOtherSidesAvatar()
         {
             if (Mod.Isolate(this, nameof(MovementReachesTheOtherSidesAvatar))) return;
-            using Peer bob = Play();
+            Mod.Start();
+            int port = Mod.Host("Alice");
+            using Peer bob = new Peer("bob"), carl = new Peer("carl");
+            bob.Connect("Bob", port);
+            carl.Connect("Carl", port);
+            Mod.Until(() => Mod.Shows("Bob connected to server.") && Mod.Shows("Carl connected to server."));
+            Mod.Do("click Start game");
+            Mod.Until(() => Avatar() != null && Avatar("Carl") != null);
+            bob.Lists("m_playerModel(Clone)");
+            Animator idle = Avatar("Carl").GetComponent<Animator>();
             bob.Do("move 2 1 3", "turn 90", "sprint on");
             Mod.Until(() => Vector3.Distance(Avatar().transform.localPosition, new Vector3(2, 0.25f, 3)) < 0.05f && Avatar().GetComponent<Animator>().GetBool("sprint")
                 && Mathf.Abs(Avatar().transform.eulerAngles.y - 90) < 1);
             Assert.True(Avatar().GetComponent<Animator>().GetBool("move"));
+            Assert.False(idle.GetBool("move") || idle.GetBool("sprint"));
+            bob.Do("swim on");
+            Mod.Until(() => Avatar().GetComponent<Animator>().GetBool("swim"));
+            Assert.False(idle.GetBool("move") || idle.GetBool("sprint") || idle.GetBool("swim"));
 
             GameObject.Find("Player").transform.localPosition = new Vector3(-1, 1, 2);
             GameObject.Find("Player").GetComponent<PersonController>().inWater = true;

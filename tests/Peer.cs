@@ -58,7 +58,6 @@ namespace Valrara.Tests
             lock (m_lines) return m_lines.Any(l => l.Contains(text));
         }
 
-        /// <summary>Keeps this side's frames going until the peer's screen shows the text.</summary>
         /// <summary>What the command prints (its log lines among it), read up to the help text typed after it.</summary>
         public List<string> Listing(string command)
         {

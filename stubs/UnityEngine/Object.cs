@@ -74,6 +74,8 @@ namespace UnityEngine
                         foreach (object item in list) fresh.Add(item != null && map.TryGetValue(item, out object m) ? m : item);
                         f.SetValue(c, fresh);
                     }
+                    else if (v is IDictionary dictionary && v.GetType().IsGenericType)
+                        f.SetValue(c, Activator.CreateInstance(v.GetType(), dictionary));
                 }
         }
     }
