@@ -28,9 +28,9 @@ public static class World
         {
             case "move": body.localPosition = At(w, 1); break;
             case "turn": body.rotation = Quaternion.Euler(0, F(w[1]), 0); break;
-            case "look": Camera.current.transform.localRotation = Quaternion.Euler(F(w[1]), 0, 0); break;
+            case "look": Camera.main.transform.localRotation = Quaternion.Euler(F(w[1]), 0, 0); break;
             case "lookat":
-                Transform eye = Camera.current.transform;
+                Transform eye = Camera.main.transform;
                 eye.rotation = Quaternion.LookRotation(GameObject.Find(rest).transform.position - eye.position);
                 break;
             case "walk": case "sprint": case "swim":
@@ -112,7 +112,7 @@ public static class World
                 case ParticleSystem p: text += p.isPlaying ? " splashing" : ""; break;
                 case PickupItem i: text += " item(" + i.iItem?.index + " x" + i.amount + ")"; break;
                 case CanvasHelper h: text += h.displayTextShown ? " showing '" + h.displayText.Replace("\n", " ") + "'" : ""; break;
-                case Camera cam: text += Camera.current == cam ? " (current camera)" : ""; break;
+                case Camera cam: text += Camera.main == cam ? " (main camera)" : ""; break;
                 case Behaviour b: text += b.enabled ? "" : " " + b.GetType().Name + "(off)"; break;
             }
         return text;

@@ -138,10 +138,10 @@ namespace Valrara.Multiplayer
             {
               DebugPlus.LogError("WWWERROR: " + www.error);
             }
-            // The bundle is added even after a load error, so an entry may hold a null bundle and
-            // break the lookups above.
+            // A bundle that failed to load is not added, so the lookups above see loaded bundles only.
             yield return www.assetBundle;
-            loadedGameBundles.Add(new LoadedBundles(www.assetBundle, wwwPatch));
+            if (www.assetBundle != null)
+              loadedGameBundles.Add(new LoadedBundles(www.assetBundle, wwwPatch));
             www.Dispose();
             DebugPlus.Log("Resource " + wwwPatch + " done!");
             m_resourceText = string.Empty;

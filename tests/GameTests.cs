@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using UnityEngine;
@@ -12,9 +13,9 @@ namespace Valrara.Tests
     public class GameTests
     {
         /// <summary>This side hosts, Bob joins as a copy of the example, and the host starts the game.</summary>
-        private static Peer Play(params string[] bobBeforeStart)
+        private static Peer Play(System.Action<string> before = null, params string[] bobBeforeStart)
         {
-            Mod.Start();
+            Mod.Start(before);
             Peer bob = Mod.HostWithBob();
             if (bobBeforeStart.Length > 0) { bob.Do(bobBeforeStart); Mod.Until(() => Mod.Shows("Bob   ") && Mod.Screen().Contains("<RGBA(0.100")); }
             Mod.Do("click Start game");
@@ -48,7 +49,9 @@ namespace Valrara.Tests
         public void StartGameBringsBothIntoTheSceneWithTheOthersAvatarInItsColour()
         {
             if (Mod.Isolate(this, nameof(StartGameBringsBothIntoTheSceneWithTheOthersAvatarInItsColour))) return;
-            using Peer bob = Play("click Change color", "slider 0 0.1", "slider 1 0.2", "slider 2 0.3", "click Accept");
+            // resources.txt names a bundle that is not there before the one that holds the player model.
+            using Peer bob = Play(_ => { Directory.CreateDirectory("valrara"); File.WriteAllText("valrara/resources.txt", "missing.dempresources;player.dempresources"); },
+                "click Change color", "slider 0 0.1", "slider 1 0.2", "slider 2 0.3", "click Accept");
             Assert.Equal("MainScene", SceneManager.GetActiveScene().name);
             Assert.Single(Object.FindObjectsOfType<Animator>(), a => a.name == "m_playerModel(Clone)");
             Assert.Equal(0.2f, Avatar().GetComponent<Renderer>().material.color.g, 3);
@@ -83,6 +86,13 @@ namespace Valrara.Tests
             GameObject.Find("Player").transform.localPosition = new Vector3(-1, 1, 2);
             GameObject.Find("Player").GetComponent<PersonController>().inWater = true;
             Mod.Until(() => Vector3.Distance(Position(bob.Lists("animator(move=False, swim=True")), new Vector3(-1, 0.25f, 2)) < 0.2f);
+
+            // The player whose avatar (and hook) came first leaves; the other one's hook still shows on this side.
+            string first = ValraraMaestro.GetPlayer(Object.FindObjectOfType<ValraraCharAnimationController>().m_myViewData.m_networkPlayer).m_nickName;
+            (first == "Bob" ? bob : carl).Quit();
+            Mod.Until(() => Mod.Shows(first + " disconnected form server."));
+            (first == "Bob" ? carl : bob).Do("throw 4 0 6");
+            Mod.Until(() => Object.FindObjectsOfType<MeshRenderer>().Any(r => r.name == "HookObject" && Vector3.Distance(r.transform.position, new Vector3(4, 0, 6)) < 0.5f));
         }
 
         [Fact]
@@ -212,16 +222,21 @@ namespace Valrara.Tests
         {
             if (Mod.Isolate(this, nameof(F10SwitchesTheFreeCameraOnAndOff))) return;
             PlayAlone();
-            Camera own = Camera.current;
+            Camera own = Camera.main;
             Mod.Do("key F10");
-            Assert.NotEqual(own, Camera.current);
+            Assert.NotEqual(own, Camera.main);
             Assert.False(Mod.Shows("//Chat as Alice"));
             Assert.False(Object.FindObjectOfType<PersonController>().enabled);
             Mod.Do("axis Vertical 1");
             Mod.Frames(10);
-            Assert.True(Camera.current.transform.position.z > own.transform.position.z);
-            Mod.Do("axis Vertical 0", "key F10");
-            Assert.Equal(own, Camera.current);
+            Assert.True(Camera.main.transform.position.z > own.transform.position.z);
+            float height = Camera.main.transform.position.y;
+            Mod.Do("axis Vertical 0", "hold Q on");
+            Mod.Frames(10);
+            Mod.Do("hold Q off");
+            Assert.True(Camera.main.transform.position.y > height + 0.3f);
+            Mod.Do("key F10");
+            Assert.Equal(own, Camera.main);
             Assert.True(Mod.Shows("//Chat as Alice"));
             Assert.True(Object.FindObjectOfType<PersonController>().enabled);
         }

@@ -4,11 +4,11 @@ namespace Valrara.Helper
 {
     public static class Helper
     {
-        /// <summary>What the current camera looks at, within the distance and on the mask's layers.</summary>
+        /// <summary>What the main camera looks at, within the distance and on the mask's layers.</summary>
         public static RaycastHit HitAtCursor(float distance, LayerMask mask)
         {
             RaycastHit hit;
-            Transform eye = Camera.current.transform;
+            Transform eye = Camera.main.transform;
             Physics.Raycast(eye.position, eye.forward, out hit, distance, mask);
             return hit;
         }

@@ -31,15 +31,15 @@ namespace Valrara.Multiplayer.Player
                 {
                     if (m_newFreeCamera == null)
                     {
-                        m_newFreeCamera = Instantiate(Camera.current.gameObject, Camera.current.transform.position, Camera.current.transform.rotation).GetComponent<Camera>();
+                        m_newFreeCamera = Instantiate(Camera.main.gameObject, Camera.main.transform.position, Camera.main.transform.rotation).GetComponent<Camera>();
                     }
 
                     SetActiveController(false);
 
-                    m_oldCamera = Camera.current;
+                    m_oldCamera = Camera.main;
 
                     m_newFreeCamera.gameObject.SetActive(true);
-                    m_newFreeCamera.gameObject.transform.position = Camera.current.transform.position;
+                    m_newFreeCamera.gameObject.transform.position = Camera.main.transform.position;
                     Camera.SetupCurrent(m_newFreeCamera);
                     m_oldCamera.gameObject.SetActive(false);
                 }
@@ -58,7 +58,7 @@ namespace Valrara.Multiplayer.Player
             {
                 if (m_newFreeCamera != null)
                 {
-                    if (Camera.current.transform == m_newFreeCamera.transform)
+                    if (Camera.main.transform == m_newFreeCamera.transform)
                     {
                         float speedRot = 90;
                         float speedPos = 4;
@@ -93,11 +93,11 @@ namespace Valrara.Multiplayer.Player
 
                         if (Input.GetKey(KeyCode.Q))
                         {
-                            transform.position += transform.up * speedPos * Time.deltaTime;
+                            m_newFreeCamera.transform.position += m_newFreeCamera.transform.up * speedPos * Time.deltaTime;
                         }
                         if (Input.GetKey(KeyCode.E))
                         {
-                            transform.position -= transform.up * speedPos * Time.deltaTime;
+                            m_newFreeCamera.transform.position -= m_newFreeCamera.transform.up * speedPos * Time.deltaTime;
                         }
                     }
                 }

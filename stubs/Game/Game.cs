@@ -250,7 +250,7 @@ public class Player : MonoBehaviour
     public static float UseDistance = 3f;
     public static bool IsWithingDistance(Vector3 position)
     {
-        Camera cam = Camera.current;
+        Camera cam = Camera.main;
         return cam != null && Vector3.Distance(cam.transform.position, position) <= UseDistance;
     }
 }

@@ -9,10 +9,10 @@ namespace UnityEngine
     public class Camera : Behaviour
     {
         internal static Camera s_current;
-        public static Camera current
-        {
-            get { return s_current != null && s_current.gameObject.activeInHierarchy ? s_current : Object.FindObjectOfType<Camera>(); }
-        }
+        /// <summary>The camera rendering now: only one that SetupCurrent set, until the frame's render ends; so null in Update and FixedUpdate.</summary>
+        public static Camera current { get { return s_current; } }
+        /// <summary>The first enabled camera on an active object (there are no tags here, so every camera counts as the main one).</summary>
+        public static Camera main { get { return Object.FindObjectsOfType<Camera>().FirstOrDefault(c => c.enabled); } }
         public static void SetupCurrent(Camera cam) { s_current = cam; }
     }
 

@@ -48,13 +48,14 @@ namespace UnityEngine
             RunCoroutines();
             Broadcast("FixedUpdate");
             Triggers();
-            Camera cam = Camera.current;
+            Camera cam = Camera.main;
             if (cam != null && Physics.Raycast(cam.transform.position, cam.transform.forward, out RaycastHit hit, float.MaxValue))
                 SendToObject(hit.transform.gameObject, "OnMouseOver");
             foreach (Animator a in Object.FindObjectsOfType<Animator>()) SendToObject(a.gameObject, "OnAnimatorIK", 0);
             GUI.BeginPass();
             Broadcast("OnGUI");
             GUI.EndPass();
+            Camera.s_current = null;
             Input.EndFrame();
             DestroyPending();
             SceneManager.LoadPending();

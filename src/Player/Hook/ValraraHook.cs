@@ -118,9 +118,8 @@ namespace Valrara.Multiplayer.Player.Hook
             for (int i = 0; i < m_allHook.Count; i++)
             {
                 ValraraMovment.ViewData _viewData = ValraraMovment.GetViewData(m_allHook[i].m_networkPlayer);
-                // A missing view returns from Update entirely, so later hooks and the local hook
-                // hookup are skipped this frame too.
-                if (_viewData == null) return;
+                // A missing view (a player who left) skips only that player's hook.
+                if (_viewData == null) continue;
                 // Line runs from the remote avatar's hand to the displayed mesh, not to the
                 // received position.
                 m_allHook[i].m_lineRenderer.SetPosition(0, _viewData.m_handPosition);

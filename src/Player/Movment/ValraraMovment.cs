@@ -263,10 +263,10 @@ namespace Valrara.Multiplayer.Player.Movment
                     m_networkView.RPC("RpcWritePlayerRoration", RPCMode.Others, Network.player, my_view.m_rotation);
                 }
 
-                if (Camera.current.transform.localRotation != my_view.m_cameraRotation)
+                if (Camera.main.transform.localRotation != my_view.m_cameraRotation)
                 {
-                    my_view.m_cameraRotation = Camera.current.transform.localRotation;
-                    m_networkView.RPC("RpcWritePlayerCameraRoration", RPCMode.Others, Network.player, Camera.current.transform.localRotation);
+                    my_view.m_cameraRotation = Camera.main.transform.localRotation;
+                    m_networkView.RPC("RpcWritePlayerCameraRoration", RPCMode.Others, Network.player, Camera.main.transform.localRotation);
                 }
 
 
@@ -388,10 +388,9 @@ namespace Valrara.Multiplayer.Player.Movment
             if (view == null)
                 return;
             
-            view.m_position = position;
-
             //kierunkowość pozycji
             Vector3 moveVec = (position - view.m_position) * 3;
+            view.m_position = position;
             Vector3 finalVector = view.m_trasfrom.transform.TransformDirection(moveVec);
             if(finalVector.x > 0.1f)
             {
