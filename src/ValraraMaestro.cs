@@ -268,7 +268,10 @@ namespace Valrara.Multiplayer
                                 if (GUILayout.Button("Save game", GUILayout.Height(_menuHeight)))
                                 {
                                     if (ValraraSaveMaestro.m_isSavingGame)
+                                    {
+                                        GUILayout.EndArea();
                                         return;
+                                    }
 
                                     ValraraSaveMaestro.m_isSavingGame = true;
                                     SingletonGeneric<SoundManager>.Singleton.PlaySound("UIClick");
@@ -276,6 +279,7 @@ namespace Valrara.Multiplayer
                                     foreach (RealPlayer _realPlayer in m_players)
                                     {
                                         _realPlayer.m_mapIsSending = false;
+                                        _realPlayer.m_sendingItemsDone = false;
                                         _realPlayer.m_staticItemsList.Clear();
                                     }
                                     RealPlayer _myRealPlayer = GetPlayer(Network.player);
@@ -531,7 +535,9 @@ namespace Valrara.Multiplayer
             {
                 DebugPlus.Log("HostDataPing[" + i + "]: " + hostData.ip[i]);
                 Ping _pinger = new Ping(hostData.ip[i]);
-                yield return _pinger.isDone;
+                float _pingStart = Time.time;
+                while (!_pinger.isDone && Time.time - _pingStart < 2f)
+                    yield return null;
 
                 HostPingData _selectedDataLocal = GetPingData(hostData);
                 if (_selectedDataLocal == null)

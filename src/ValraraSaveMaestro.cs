@@ -114,11 +114,11 @@ namespace Valrara.Multiplayer
       modelPlayer.m_sendingItemsDone = true;
 
       // Only the last not-done player found is kept; it is enough to know whether anyone is still
-      // pending.
+      // pending. The host is passed over, so it never hides a client that is still sending.
       RealPlayer playerNotDone = null;
       foreach (var item in ValraraMaestro.m_players)
       {
-        if (!item.m_sendingItemsDone)
+        if (!item.m_sendingItemsDone && item != ValraraMaestro.GetPlayer(Network.player))
         {
           playerNotDone = item;
         }
@@ -159,12 +159,6 @@ namespace Valrara.Multiplayer
         {
           Directory.CreateDirectory(_directory);
         }
-      }
-      else
-      {
-        // An old save is deleted before the new one is written, so a failed serialize leaves no
-        // file of that name behind.
-        File.Delete(_path);
       }
 
       ValraraGameSave m_sav = new ValraraGameSave();
@@ -293,12 +287,14 @@ namespace Valrara.Multiplayer
         DebugPlus.LogException(ex);
       }
 
-      // Only SerializationException is caught; other errors leave m_isSavingGame set to true.
-      FileStream stream = File.Create(_path);
+      // Only SerializationException is caught; other errors leave m_isSavingGame set to true. The
+      // save is serialized in memory first, so a failed serialize leaves an old save as it was.
+      MemoryStream stream = new MemoryStream();
       try
       {
         BinaryFormatter binaryFormatter = new BinaryFormatter();
         binaryFormatter.Serialize(stream, m_sav);
+        File.WriteAllBytes(_path, stream.ToArray());
         DebugPlus.Log("Make " + m_fileName + " save.");
       }
       catch (SerializationException ex)

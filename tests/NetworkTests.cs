@@ -22,7 +22,7 @@ namespace Valrara.Tests
 
             TcpListener busy = new TcpListener(IPAddress.Any, port);
             busy.Start();
-            Mod.Do("field 0 Sunny raft", "field 2 " + port, "click Host");
+            Mod.Do("field 0 Sunny raft", "field 1 secret", "field 2 " + port, "click Host");
             busy.Stop();
             Assert.True(Mod.Shows("[box] Network host error: "), Mod.Screen());
 
@@ -31,6 +31,12 @@ namespace Valrara.Tests
             Assert.True(Mod.Shows("[box] You are host using port " + port + "."));
             Assert.True(Mod.Shows("Alice  [Host] [You]"));
             Assert.Single(Directory.GetFiles(MasterServer.folder, "*.json", SearchOption.AllDirectories));
+
+            // Hosting again with the password field left empty makes an open server.
+            Mod.Do("click Disconnect", "click Valrara Multiplayer", "click Host", "field 1 ", "click Host");
+            Mod.Until(() => Mod.Shows("You are host using port " + port));
+            MasterServer.RequestHostList(ValraraMaestro.m_hostNamespace);
+            Assert.False(MasterServer.PollHostList().Single().passwordProtected);
         }
 
         [Fact]
@@ -78,9 +84,14 @@ namespace Valrara.Tests
                 gameType = ValraraMaestro.m_hostNamespace, gameName = "Alpha raft", comment = "Amy;1.02b", connectedPlayers = 3, playerLimit = 8,
                 useNat = true, ip = new[] { "127.0.0.1" }, port = Peer.FreePort(), pid = Environment.ProcessId
             }));
+            File.WriteAllText(other.Replace("1.json", "2.json"), System.Text.Json.JsonSerializer.Serialize(new HostData()
+            {
+                gameType = ValraraMaestro.m_hostNamespace, gameName = "Zeta two", comment = "Zoe;1.02c", playerLimit = 8, ip = new[] { "" }, port = Peer.FreePort(), pid = Environment.ProcessId
+            }));
 
             Mod.Do("click Valrara Multiplayer", "field 0 Bob", "click Connect", "click Browser");
-            Mod.Until(() => Mod.Shows("[box] Zeta raft") && Mod.Shows("[box] Alpha raft") && Mod.Shows("[button] Connect"));
+            Mod.Until(() => Mod.Shows("[box] Zeta raft") && Mod.Shows("[box] Alpha raft") && Mod.Shows("[button] Connect*"));
+            Assert.Equal(2, GUI.Drawn.Count(d => d == "[button] Connect"));
             Assert.True(Mod.Shows("[box] 1/4") && Mod.Shows("[box] Zed") && Mod.Shows("[box] 1.02c"));
             Func<bool> alphaFirst = () => GUI.Drawn.ToList().IndexOf("[box] Alpha raft") < GUI.Drawn.ToList().IndexOf("[box] Zeta raft");
             Mod.Do("click Name");
@@ -98,7 +109,10 @@ namespace Valrara.Tests
             Assert.False(Mod.Shows("[box] Alpha raft"));
             Mod.Do("click Connect");
             Assert.True(Mod.Shows("[label] Enter password:"));
-            Mod.Do("field 1 secret", "clickn 2 Connect");
+            // Cancelling the warning of another row's Connect* closes the password window too.
+            Mod.Do("click Connect*", "click Cancel");
+            Assert.False(Mod.Shows("[label] Enter password:"));
+            Mod.Do("click Connect", "field 1 secret", "clickn 2 Connect");
             Mod.Until(() => Mod.Shows("Bob  [You]"));
             host.Shows("Bob connected to server.");
         }

@@ -152,7 +152,7 @@ namespace Valrara.Multiplayer.Player
                 if (_targetCollector != null && _targetCollector.pickedUpItems.Count != 0)
                 {
                     ValraraMovment.GetViewData(_player).m_animator.SetTrigger("pickup");
-                    for (int i = 0; i < _targetCollector.pickedUpItems.Count; i++)
+                    for (int i = _targetCollector.pickedUpItems.Count - 1; i >= 0; i--)
                     {
                         if (!string.IsNullOrEmpty(_targetCollector.pickedUpItems[i].name))
                         {
@@ -303,6 +303,7 @@ namespace Valrara.Multiplayer.Player
             DropData _dropData = GetDrop(_dropString);
             if (_dropData == null) { DebugPlus.LogError("Failed to get dropData. (ServerDeleteDrop)"); return; }
             PoolManager.singleton.ReturnToPool((ItemIndex)25, _dropData.m_item.transform.gameObject);
+            m_dropData.Remove(_dropData);
             DebugPlus.Log("ServerDeleteDrop (EndOfPacket) [STRING: " + _dropString + " ]");
         }
 

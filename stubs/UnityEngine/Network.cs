@@ -122,7 +122,6 @@ namespace UnityEngine
             s_port = listenPort;
             maxConnections = connections;
             s_useNat = useNat;
-            incomingPassword = string.Empty;
             player = new NetworkPlayer() { m_id = ServerId, m_ip = "127.0.0.1", m_port = listenPort };
             TcpListener listener = s_listener;
             Task.Run(() => AcceptLoop(listener));

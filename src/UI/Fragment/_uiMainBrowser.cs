@@ -292,8 +292,10 @@ namespace Valrara.Multiplayer.UI.Fragment
                 if (GUILayout.Button("Cancel", GUILayout.Height(_height_2)))
                 {
                     m_imTryingToConnectToUnconnectableServer = false;
-                    // Cancel drops the target so that a stale host cannot be reused.
+                    // Cancel drops the target so that a stale host cannot be reused, and closes a
+                    // password window still open for it.
                     m_targetConnectionData = null;
+                    m_enterPasswordWindow = false;
                     SingletonGeneric<SoundManager>.Singleton.PlaySound("UIClick");
                 }
 

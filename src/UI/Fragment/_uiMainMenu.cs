@@ -241,13 +241,16 @@ namespace Valrara.Multiplayer.UI.Fragment
                 // counts as an error.
                 NetworkConnectionError _networkError = NetworkConnectionError.ConnectionFailed;
                 if (string.IsNullOrEmpty(ValraraConfiguration.m_used.m_hostPassword))
+                {
+                    // A password from an earlier server is cleared, so this one is open.
+                    Network.incomingPassword = string.Empty;
                     _networkError = Network.InitializeServer(ValraraConfiguration.m_used.m_hostPlayers, m_hostText, m_useHostNat);
+                }
                 else
                 {
                     _networkError = Network.InitializeServer(ValraraConfiguration.m_used.m_hostPlayers, m_hostText, m_useHostNat);
                     // The password is assigned only after InitializeServer has returned, even when
-                    // that call failed. An empty password leaves Network.incomingPassword
-                    // untouched.
+                    // that call failed.
                     Network.incomingPassword = ValraraConfiguration.m_used.m_hostPassword;
                 }
                 if (_networkError == NetworkConnectionError.NoError)
