@@ -30,7 +30,7 @@ public static readonly string[] banned = {
         {
             for(int I = 0; I < banned.Length; I++)
             {
-                if (text.Contains(banned[I]))
+                if (text.ToLower().Contains(banned[I].ToLower()))
                     return true;
             }
 

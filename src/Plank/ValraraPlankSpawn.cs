@@ -20,7 +20,7 @@ namespace Valrara.Multiplayer.Plank
             public Vector2 m_dragPosition = Vector3.zero;
             public Vector3 m_newDragPosition { get { return new Vector3(m_dragPosition.x, 0, m_dragPosition.y); } }
 
-            public Vector3   m_newLastServerPosition { get { return new Vector3(m_lastServerPosition.x, 0, m_lastServerPosition.y); } }
+            public Vector3   m_newLastServerPosition { get { return new Vector3(m_lastServerPosition.x, m_plankTransform.position.y, m_lastServerPosition.y); } }
 
             internal PlankData()
             {
@@ -367,6 +367,8 @@ namespace Valrara.Multiplayer.Plank
                         Vector3 _position = _offset + new Vector3(UnityEngine.Random.Range(-3, 3), -0.45f, UnityEngine.Random.Range(-3, 3));
                         Quaternion _r = Quaternion.Euler(UnityEngine.Random.Range(-5, 5), UnityEngine.Random.Range(0, 360), UnityEngine.Random.Range(-5, 5));
                         string _plankString = UnityEngine.Random.Range(9999, 999999).ToString();
+                        while (ValraraPlankSpawner.GetPlank(_plankString) != null)
+                            _plankString = UnityEngine.Random.Range(9999, 999999).ToString();
                         int _iIndex = ((int)_toSpawnIndex);
                         ValraraPlankSpawner._valraraPlankSpawner.m_networkView.RPC("RpcSendToMakePlank", RPCMode.All, 
                                                                             _plankString,   

@@ -123,6 +123,7 @@ namespace Valrara.Multiplayer.Player
                 
                 if (prevItem != _info.transform.gameObject)
                 {
+                    if (_pickupItem == null) CanvasHelper.singleton.SetDisplayText(false);
                     prevItem = _info.transform.gameObject;
                 }
             }

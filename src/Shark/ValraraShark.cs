@@ -68,6 +68,9 @@ namespace Valrara.Multiplayer.Shark
                     if (m_valraraShark != null)
                     {
                         DebugPlus.Log("ValraraShark OK.");
+                        // Starts from the shark's own state until the host sends newer.
+                        m_valraraShark.m_position = m_theShark.transform.position;
+                        m_valraraShark.m_rotation = m_theShark.transform.rotation;
 
                         if (Network.isClient)
                         {
@@ -141,7 +144,7 @@ namespace Valrara.Multiplayer.Shark
                 // per frame at 60 fps. Below about 20 fps the factor reaches 1 and clamps, so the
                 // shark snaps straight to the target.
                 float _lerpSpeed = 20;
-                transform.position = Vector3.Slerp(transform.position, m_position, (Time.deltaTime * _lerpSpeed));
+                transform.position = Vector3.Lerp(transform.position, m_position, (Time.deltaTime * _lerpSpeed));
                 transform.rotation = Quaternion.Slerp(transform.rotation, m_rotation, (Time.deltaTime * _lerpSpeed));
             }
         }

@@ -185,6 +185,7 @@ namespace Valrara.Multiplayer.Player.Movment
         private void OnMouseOver()
         {
             // Shows the nickname of the avatar's player under the mouse.
+            if (m_myViewData == null || ValraraMaestro.GetPlayer(m_myViewData.m_networkPlayer) == null) return;
             CanvasHelper.singleton.SetDisplayText(ValraraMaestro.GetPlayer(m_myViewData.m_networkPlayer).m_nickName, true);
         }
     }

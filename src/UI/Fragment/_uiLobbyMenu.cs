@@ -229,7 +229,10 @@ namespace Valrara.Multiplayer.UI.Fragment
 					m_hostSellectingSave = false;
 
 					if (string.IsNullOrEmpty(ValraraMaestro.m_receivedMapName))
+					{
+						GUILayout.EndHorizontal();
 						return;
+					}
 
 					ValraraSaveMaestro._valraraSaveMaestro.m_networkView.RPC("RpcDoNewMap", RPCMode.All);
 				}
@@ -246,7 +249,11 @@ namespace Valrara.Multiplayer.UI.Fragment
 					{
 						SoundManager.Singleton.PlaySound("UIClick");
 						if (ValraraMaestro.m_receivedMapName == m_saves[i])
+						{
+							GUILayout.EndHorizontal();
+							GUILayout.EndScrollView();
 							return;
+						}
 
 						if (new FileInfo("valrara/save/" + m_saves[i]).Exists)
 						{
