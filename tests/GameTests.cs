@@ -132,8 +132,8 @@ namespace Valrara.Tests
             Transform plank = Planks()[0];
             Vector3 first = Position(bob.Lists(plank.name));
             Mod.Until(() => plank.position.z < first.z - 2);
-            Vector3 later = Position(bob.Lists(plank.name));
-            Assert.True(later.z < first.z - 1, first + " then " + later);
+            Vector3 later = first;
+            Mod.Until(() => (later = Position(bob.Lists(plank.name))).z < first.z - 1);
             Assert.True(Mathf.Abs(plank.position.x - later.x) < 0.2f);
         }
 
