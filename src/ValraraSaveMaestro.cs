@@ -114,20 +114,16 @@ namespace Valrara.Multiplayer
       modelPlayer.m_sendingItemsDone = true;
 
       // Only the last not-done player found is kept; it is enough to know whether anyone is still
-      // pending. The host is passed over, so it never hides a client that is still sending.
+      // pending. The host never sends items to itself, so its own flag may stay false; it is
+      // passed over, so it neither blocks the save nor hides a client that is still sending.
       RealPlayer playerNotDone = null;
+      RealPlayer host = ValraraMaestro.GetPlayer(Network.player);
       foreach (var item in ValraraMaestro.m_players)
       {
-        if (!item.m_sendingItemsDone && item != ValraraMaestro.GetPlayer(Network.player))
+        if (!item.m_sendingItemsDone && item != host)
         {
           playerNotDone = item;
         }
-      }
-      // The host never sends items to itself, so its own flag may stay false; it is ignored here
-      // so the save is not blocked.
-      if (playerNotDone == ValraraMaestro.GetPlayer(Network.player))
-      {
-        playerNotDone = null;
       }
 
       if (playerNotDone == null)

@@ -185,8 +185,9 @@ namespace Valrara.Multiplayer.Player.Movment
         private void OnMouseOver()
         {
             // Shows the nickname of the avatar's player under the mouse.
-            if (m_myViewData == null || ValraraMaestro.GetPlayer(m_myViewData.m_networkPlayer) == null) return;
-            CanvasHelper.singleton.SetDisplayText(ValraraMaestro.GetPlayer(m_myViewData.m_networkPlayer).m_nickName, true);
+            var _player = m_myViewData == null ? null : ValraraMaestro.GetPlayer(m_myViewData.m_networkPlayer);
+            if (_player == null) return;
+            CanvasHelper.singleton.SetDisplayText(_player.m_nickName, true);
         }
     }
 }
